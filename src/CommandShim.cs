@@ -92,7 +92,10 @@ namespace CodexEnvironment {
         File.WriteAllText(temp, match.Groups[1].Value); // no BOM; single line
         if (File.Exists(target)) File.Replace(temp, target, null);
         else File.Move(temp, target);
-      } catch (IOException) { } catch (UnauthorizedAccessException) { }
+      } catch (IOException) { } catch (UnauthorizedAccessException) { } finally {
+        // A temp file left by a failed write or replace is removed; removing it must not fail either.
+        try { if (temp != null) File.Delete(temp); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+      }
     }
   }
 }
