@@ -25,7 +25,7 @@ namespace CodexEnvironment {
       }
       var all = new List<string> { Quote(js) };
       foreach (string argument in args) all.Add(Quote(argument));
-      var x = new ProcessStartInfo(nodes[0], string.Join(" ", all.ToArray())) {
+      var info = new ProcessStartInfo(nodes[0], string.Join(" ", all.ToArray())) {
         UseShellExecute = false,
         WorkingDirectory = Environment.CurrentDirectory
       };
@@ -36,27 +36,27 @@ namespace CodexEnvironment {
       if (Directory.Exists(rg)) {
         foreach (string candidate in Directory.GetFiles(rg, "rg.exe", SearchOption.AllDirectories)) pathParts.Add(Path.GetDirectoryName(candidate));
       }
-      pathParts.Add(x.EnvironmentVariables["PATH"] ?? "");
+      pathParts.Add(info.EnvironmentVariables["PATH"] ?? "");
       var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       var ordered = new List<string>();
       // Duplicates are detected on a trimmed, unquoted form without trailing slashes, compared
       // case-insensitively, but the first spelling is kept unchanged; blank entries are dropped.
       foreach (string item in pathParts) foreach (string token in item.Split(';')) if (!string.IsNullOrWhiteSpace(token) && seen.Add(token.Trim().Trim('"').TrimEnd('\\', '/'))) ordered.Add(token);
-      x.EnvironmentVariables["PATH"] = string.Join(";", ordered.ToArray());
-      x.EnvironmentVariables["PLAYWRIGHT_BROWSERS_PATH"] = Path.Combine(root, "browsers");
-      x.EnvironmentVariables["UV_PYTHON_INSTALL_DIR"] = Path.Combine(root, "runtime", "python");
-      x.EnvironmentVariables["UV_CACHE_DIR"] = Path.Combine(root, "cache", "uv");
-      x.EnvironmentVariables["npm_config_cache"] = Path.Combine(root, "cache", "npm");
-      x.EnvironmentVariables["npm_config_prefix"] = Path.Combine(root, "codex");
-      x.EnvironmentVariables["UV_NO_PROGRESS"] = "1";
-      x.EnvironmentVariables["PYTHONUTF8"] = "1";
-      x.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
-      x.EnvironmentVariables["PYTHONNOUSERSITE"] = "1";
+      info.EnvironmentVariables["PATH"] = string.Join(";", ordered.ToArray());
+      info.EnvironmentVariables["PLAYWRIGHT_BROWSERS_PATH"] = Path.Combine(root, "browsers");
+      info.EnvironmentVariables["UV_PYTHON_INSTALL_DIR"] = Path.Combine(root, "runtime", "python");
+      info.EnvironmentVariables["UV_CACHE_DIR"] = Path.Combine(root, "cache", "uv");
+      info.EnvironmentVariables["npm_config_cache"] = Path.Combine(root, "cache", "npm");
+      info.EnvironmentVariables["npm_config_prefix"] = Path.Combine(root, "codex");
+      info.EnvironmentVariables["UV_NO_PROGRESS"] = "1";
+      info.EnvironmentVariables["PYTHONUTF8"] = "1";
+      info.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
+      info.EnvironmentVariables["PYTHONNOUSERSITE"] = "1";
       // Inherited interpreter settings are cleared so they cannot redirect the bundled Python or
       // Node.
-      foreach (string v in new[] { "PYTHONHOME", "PYTHONPATH", "PYTHONOPTIMIZE", "NODE_OPTIONS", "NODE_PATH" }) x.EnvironmentVariables.Remove(v);
-      if (File.Exists(Path.Combine(root, "tessdata", "jpn.traineddata"))) x.EnvironmentVariables["TESSDATA_PREFIX"] = Path.Combine(root, "tessdata");
-      return x;
+      foreach (string name in new[] { "PYTHONHOME", "PYTHONPATH", "PYTHONOPTIMIZE", "NODE_OPTIONS", "NODE_PATH" }) info.EnvironmentVariables.Remove(name);
+      if (File.Exists(Path.Combine(root, "tessdata", "jpn.traineddata"))) info.EnvironmentVariables["TESSDATA_PREFIX"] = Path.Combine(root, "tessdata");
+      return info;
     }
     public static int Main(string[] args) {
       try {
