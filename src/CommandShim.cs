@@ -25,7 +25,7 @@ namespace CodexEnvironment {
       }
       var all = new List<string> { Quote(js) };
       foreach (string argument in args) all.Add(Quote(argument));
-      var info = new ProcessStartInfo(nodes[0], string.Join(" ", all.ToArray())) {
+      var info = new ProcessStartInfo(nodes[0], string.Join(" ", all)) {
         UseShellExecute = false,
         WorkingDirectory = Environment.CurrentDirectory
       };
@@ -42,7 +42,7 @@ namespace CodexEnvironment {
       // Duplicates are detected on a trimmed, unquoted form without trailing slashes, compared
       // case-insensitively, but the first spelling is kept unchanged; blank entries are dropped.
       foreach (string item in pathParts) foreach (string token in item.Split(';')) if (!string.IsNullOrWhiteSpace(token) && seen.Add(token.Trim().Trim('"').TrimEnd('\\', '/'))) ordered.Add(token);
-      info.EnvironmentVariables["PATH"] = string.Join(";", ordered.ToArray());
+      info.EnvironmentVariables["PATH"] = string.Join(";", ordered);
       info.EnvironmentVariables["PLAYWRIGHT_BROWSERS_PATH"] = Path.Combine(root, "browsers");
       info.EnvironmentVariables["UV_PYTHON_INSTALL_DIR"] = Path.Combine(root, "runtime", "python");
       info.EnvironmentVariables["UV_CACHE_DIR"] = Path.Combine(root, "cache", "uv");
